@@ -1,5 +1,7 @@
 using System;
+using System.Collections;
 using System.IO;
+using System.Reflection;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
@@ -24,6 +26,8 @@ namespace VRShaderFix.Tests
         {
             Application.Quit();
             new Harmony(GUID).UnpatchAll(GUID);
+            // A new game process starts with the plug-in's static caches empty
+            ((IDictionary)typeof(ShaderFix).GetField("AutoDetectedHDRPShaders", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
             ShaderFix.MissingShaders.Clear();
             Paths.ConfigPath = Directory.CreateTempSubdirectory().FullName;
             File.WriteAllText(Path.Combine(Paths.ConfigPath, GUID + ".cfg"),
