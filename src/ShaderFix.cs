@@ -21,7 +21,7 @@ public class ShaderFix : MonoBehaviour
     public Dictionary<string,Shader> LoadedShaders = new Dictionary<string,Shader>(StringComparer.OrdinalIgnoreCase);
     /// <summary>
     /// Static, and keyed by the requested name. ResolveShader stores Shader.Find's result, which
-    /// can be null, so readers must allow for a null value.
+    /// can be null, so the report names the key.
     /// </summary>
     public static Dictionary<string, Shader> MissingShaders = new Dictionary<string, Shader>(StringComparer.OrdinalIgnoreCase);
     public Shader VRTriplaner;
@@ -251,7 +251,7 @@ public class ShaderFix : MonoBehaviour
         foreach (var Missing in MissingShaders)
         {
             Plugin.Logger.LogWarning("---------Missing---------");
-            Plugin.Logger.LogError($"Missing VR Variant for Shader: {Missing.Value.name}");
+            Plugin.Logger.LogError($"Missing VR Variant for Shader: {Missing.Key}");
         }
     }
     // Used to safely add our custom shaders to the CustomShaders Dictionary
