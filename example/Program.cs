@@ -47,7 +47,7 @@ Material template = terrain.materialTemplate;
 Console.WriteLine($"Terrain template {template.name} (ID {template.GetInstanceID()}): {template.shader.name} (ID {template.shader.GetInstanceID()})");
 
 // The plug-in's reports: the fixed rock against the bundle's VR material, and the missing shaders
-MaterialDiffUtility.CompareMaterials(game.LoadAsset<Material>("Rock"), Resources.FindObjectsOfTypeAll<Material>().First(m => m.name == "VRHDRPLitTriplan"));
+MaterialDiffUtility.CompareMaterials(game.LoadAsset<Material>("Rock"), Resources.FindObjectsOfTypeAll<Material>().FirstOrDefault(m => m.name == "VRHDRPLitTriplan"));
 ShaderFix.LogMissingShaders();
 
 foreach (string key in args)
