@@ -87,13 +87,17 @@ namespace VRShaderFix.Tests
         public void ResolveShader_TriesCustomThenAutoDetectedThenTheClosestName()
         {
             AssetBundle game = Host.Start();
+            new Shader("Runtime/Only");
             SceneManager.LoadScene("MainMenu");
             ShaderFix host = Plugin.ShaderFixHost;
 
             Assert.Same(host.CustomShaders["HDRP/Lit"], host.ResolveShader("hdrp/lit"));
             Assert.Same(game.LoadAsset<Shader>("HDRP/Unlit"), host.ResolveShader("HDRP/Unlit"));
             Assert.Same(host.CustomShaders["HDRP/Lit"], host.ResolveShader("HDRP/LitTessellation"));
-            Assert.Equal(new[] { "HDRP/LitTessellation" }, ShaderFix.MissingShaders.Keys);
+            // Hidden shaders and shaders made at run time are never auto-detected
+            Assert.Null(host.ResolveShader("Hidden/Blit"));
+            Assert.Null(host.ResolveShader("Runtime/Only"));
+            Assert.Equal(new[] { "HDRP/LitTessellation", "Hidden/Blit", "Runtime/Only" }, ShaderFix.MissingShaders.Keys);
         }
 
         [Fact]
