@@ -40,6 +40,8 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T FindObjectOfType<T>() where T : Object => All.OfType<T>().FirstOrDefault();
+
+        public static void Destroy(Object obj) => All.Remove(obj);
     }
 
     public static class Resources
@@ -57,6 +59,7 @@ namespace UnityEngine
         {
             Object.All.Clear();
             SceneManager.Reset();
+            AssetBundle.LoadedPaths.Clear();
             InputSystem.InputSystem.EnabledActions.Clear();
         }
     }
@@ -248,12 +251,8 @@ namespace UnityEngine
         public void SetTextureOffset(string name, Vector2 value) => Set("Offset", name, value);
         public Vector2 GetTextureScale(string name) => Get("Scale", name, new Vector2(1, 1));
         public void SetTextureScale(string name, Vector2 value) => Set("Scale", name, value);
-        public float[] GetFloatArray(string name) => Get<float[]>("FloatArray", name);
-        public void SetFloatArray(string name, float[] values) => Set("FloatArray", name, values);
-        public Vector4[] GetVectorArray(string name) => Get<Vector4[]>("VectorArray", name);
-        public void SetVectorArray(string name, Vector4[] values) => Set("VectorArray", name, values);
-        public Matrix4x4[] GetMatrixArray(string name) => Get<Matrix4x4[]>("MatrixArray", name);
-        public void SetMatrixArray(string name, Matrix4x4[] values) => Set("MatrixArray", name, values);
+        public Matrix4x4 GetMatrix(string name) => Get<Matrix4x4>("Matrix", name);
+        public void SetMatrix(string name, Matrix4x4 value) => Set("Matrix", name, value);
 
         // The names of the values of one type stored on the material
         public string[] GetPropertyNames(MaterialPropertyType type) =>
@@ -323,13 +322,18 @@ namespace UnityEngine
     /// </summary>
     public class AssetBundle : Object
     {
+        // The files of the bundles loaded and not yet unloaded
+        internal static readonly HashSet<string> LoadedPaths = new HashSet<string>();
         private readonly List<Object> assets = new List<Object>();
+        private string path;
 
+        // As in the engine, a bundle that is still loaded can't be loaded again
         public static AssetBundle LoadFromFile(string path)
         {
-            if (!File.Exists(path))
+            path = Path.GetFullPath(path);
+            if (!File.Exists(path) || !LoadedPaths.Add(path))
                 return null;
-            AssetBundle bundle = new AssetBundle { name = Path.GetFileName(path) };
+            AssetBundle bundle = new AssetBundle { name = Path.GetFileName(path), path = path };
             foreach (string line in File.ReadAllLines(path))
             {
                 if (line.Trim().Length == 0 || line.TrimStart().StartsWith("#"))
@@ -410,6 +414,7 @@ namespace UnityEngine
         // The bundle lets go of its assets; with false they stay loaded for those who hold them
         public void Unload(bool unloadAllLoadedObjects)
         {
+            LoadedPaths.Remove(path);
             if (unloadAllLoadedObjects)
                 All.RemoveAll(assets.Contains);
             assets.Clear();

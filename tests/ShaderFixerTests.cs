@@ -28,6 +28,23 @@ namespace VRShaderFix.Tests
         }
 
         [Fact]
+        public void ReplaceShader1_KeepsPlainFloatAndVectorValuesAndMarksTheMaterial()
+        {
+            Shader game = new Shader("HDRP/Lit") { Properties = { ("_Smoothness", ShaderPropertyType.Float), ("_UVMappingMask", ShaderPropertyType.Vector) } };
+            Shader vr = new Shader("VR/HDRP Lit Triplanar");
+            Material material = new Material(game);
+            material.SetFloat("_Smoothness", 0.3f);
+            material.SetVector("_UVMappingMask", new Vector4(1, 0, 0, 0));
+
+            ShaderFixer.ReplaceShader1(material, vr);
+            ShaderFixer.ReplaceShader1(material, new Shader("Other"));
+
+            Assert.Same(vr, material.shader);
+            Assert.Equal(0.3f, material.GetFloat("_Smoothness"));
+            Assert.Equal(new Vector4(1, 0, 0, 0), material.GetVector("_UVMappingMask"));
+        }
+
+        [Fact]
         public void FindClosestShader_TakesLongestPrefixEitherWayIgnoringCase()
         {
             Shader lit = new Shader("HDRP/Lit");

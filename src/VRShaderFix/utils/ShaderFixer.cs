@@ -142,12 +142,12 @@ namespace VRShaderFix.utils
             foreach (string floatName in input.GetPropertyNames(MaterialPropertyType.Float))
             {
                 if (floatName != null)
-                    mat.SetFloatArray(floatName, input.GetFloatArray(floatName));
+                    mat.SetFloat(floatName, input.GetFloat(floatName));
             }
             foreach (string vectorName in input.GetPropertyNames(MaterialPropertyType.Vector))
             {
                 if (vectorName != null)
-                    mat.SetVectorArray(vectorName, input.GetVectorArray(vectorName));
+                    mat.SetVector(vectorName, input.GetVector(vectorName));
             }
             foreach (string texName in input.GetPropertyNames(MaterialPropertyType.Texture))
             {
@@ -161,7 +161,7 @@ namespace VRShaderFix.utils
             foreach (string matrixName in input.GetPropertyNames(MaterialPropertyType.Matrix))
             {
                 if (matrixName != null)
-                    mat.SetMatrixArray(matrixName, input.GetMatrixArray(matrixName));
+                    mat.SetMatrix(matrixName, input.GetMatrix(matrixName));
             }
             foreach (string intName in input.GetPropertyNames(MaterialPropertyType.Int))
             {
