@@ -173,6 +173,9 @@ public class Plugin : BaseUnityPlugin
                 }
             }
             
+            // Unload(false) frees the bundle, so the reload hotkey can load it again, and keeps
+            // the loaded shaders alive.
+            Shaders.Unload(false);
             // Releases the local references
             materials = null;
             Shaders = null;
@@ -252,15 +255,16 @@ public class Plugin : BaseUnityPlugin
         if (SceneManager.GetActiveScene().name.Equals("SampleSceneRelay") && StartOfRound.Instance.currentLevelID != moonID)
         {
             System.Random RandomID = new System.Random();
-            // Random.Next(MaxLoop) is exclusive, so the last level index is never picked at
-            // random.
-            int MaxLoop = StartOfRound.Instance.levels.Count() - 1;
+            // Past the last level a random one is picked and becomes moonID, so the next press
+            // starts the game.
+            int MaxLoop = StartOfRound.Instance.levels.Count();
             if (moonID < MaxLoop)
             {
                 StartOfRound.Instance.ChangeLevel(moonID);
                 return;
             }
-            StartOfRound.Instance.ChangeLevel(RandomID.Next(MaxLoop));
+            moonID = RandomID.Next(MaxLoop);
+            StartOfRound.Instance.ChangeLevel(moonID);
             return;
 
         }

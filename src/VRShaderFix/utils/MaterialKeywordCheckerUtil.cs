@@ -59,8 +59,9 @@ namespace VRShaderFix.utils
                 // Get canonical keyword set for this shader
                 var tempMat = new Material(shader);
                 // A new Material holds the shader's default keywords, which serve as the expected
-                // set. The temporary material is not destroyed here.
+                // set.
                 var keywords = new HashSet<string>(tempMat.shaderKeywords);
+                UnityEngine.Object.Destroy(tempMat);
 
                 knownShaderKeywords[name] = keywords;
             }
