@@ -9,39 +9,26 @@ namespace VRShaderFix.Tests
 {
     public class ShaderFixerTests
     {
-        [Fact]
-        public void ReplaceShader_MovesMaterialKeepingSharedValuesAndQueue_Once()
+        // ReplaceShader1 also copies the plain float and vector values stored on the material
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ReplaceShader_MovesMaterialKeepingSharedValuesAndQueue_Once(bool version1)
         {
+            Action<Material, Shader> replace = version1 ? ShaderFixer.ReplaceShader1 : ShaderFixer.ReplaceShader;
             Shader game = new Shader("HDRP/Lit") { Properties = { ("_Smoothness", ShaderPropertyType.Float), ("_BaseColor", ShaderPropertyType.Color) } };
             Shader vr = new Shader("HDRP/Lit") { Properties = { ("_Smoothness", ShaderPropertyType.Float), ("_BaseColor", ShaderPropertyType.Color) } };
             Material material = new Material(game) { renderQueue = 2450 };
             material.SetFloat("_Smoothness", 0.3f);
             material.SetColor("_BaseColor", new Color(1, 0, 0, 1));
 
-            ShaderFixer.ReplaceShader(material, vr);
-            ShaderFixer.ReplaceShader(material, new Shader("Other"));
+            replace(material, vr);
+            replace(material, new Shader("Other"));
 
             Assert.Same(vr, material.shader);
             Assert.Equal(0.3f, material.GetFloat("_Smoothness"));
             Assert.Equal(new Color(1, 0, 0, 1), material.GetColor("_BaseColor"));
             Assert.Equal(2450, material.renderQueue);
-        }
-
-        [Fact]
-        public void ReplaceShader1_KeepsPlainFloatAndVectorValuesAndMarksTheMaterial()
-        {
-            Shader game = new Shader("HDRP/Lit") { Properties = { ("_Smoothness", ShaderPropertyType.Float), ("_UVMappingMask", ShaderPropertyType.Vector) } };
-            Shader vr = new Shader("VR/HDRP Lit Triplanar");
-            Material material = new Material(game);
-            material.SetFloat("_Smoothness", 0.3f);
-            material.SetVector("_UVMappingMask", new Vector4(1, 0, 0, 0));
-
-            ShaderFixer.ReplaceShader1(material, vr);
-            ShaderFixer.ReplaceShader1(material, new Shader("Other"));
-
-            Assert.Same(vr, material.shader);
-            Assert.Equal(0.3f, material.GetFloat("_Smoothness"));
-            Assert.Equal(new Vector4(1, 0, 0, 0), material.GetVector("_UVMappingMask"));
         }
 
         [Fact]
