@@ -64,7 +64,7 @@ namespace VRShaderFix.utils
                             Ints[name] = mat.GetInt(name);
                             break;
                         default:
-                            Plugin.Logger.LogWarning($"Missing PropertyType Support: {type.ToString()}");
+                            Plugin.Logger.LogWarning($"Missing PropertyType Support: {type}");
                             break;
                     }
                 }
@@ -115,11 +115,7 @@ namespace VRShaderFix.utils
 
             int originalQueue = mat.renderQueue;
 
-            var oldKeywords = mat.shaderKeywords;
             var oldShader = mat.shader;
-            // input refers to the same object as mat, not a copy, so every read from input after
-            // the swap sees values already changed by the new shader.
-            var input = mat;
 
             // The marker is still set when the shader is unchanged, so later calls skip this
             // material.
@@ -139,52 +135,52 @@ namespace VRShaderFix.utils
             cache.ApplyTo(mat);
 
             //apply protected properties
-            foreach (string floatName in input.GetPropertyNames(MaterialPropertyType.Float))
+            foreach (string floatName in mat.GetPropertyNames(MaterialPropertyType.Float))
             {
                 if (floatName != null)
-                    mat.SetFloat(floatName, input.GetFloat(floatName));
+                    mat.SetFloat(floatName, mat.GetFloat(floatName));
             }
-            foreach (string vectorName in input.GetPropertyNames(MaterialPropertyType.Vector))
+            foreach (string vectorName in mat.GetPropertyNames(MaterialPropertyType.Vector))
             {
                 if (vectorName != null)
-                    mat.SetVector(vectorName, input.GetVector(vectorName));
+                    mat.SetVector(vectorName, mat.GetVector(vectorName));
             }
-            foreach (string texName in input.GetPropertyNames(MaterialPropertyType.Texture))
+            foreach (string texName in mat.GetPropertyNames(MaterialPropertyType.Texture))
             {
                 if (texName != null)
                 {
-                    mat.SetTexture(texName, input.GetTexture(texName));
-                    mat.SetTextureOffset(texName, input.GetTextureOffset(texName));
-                    mat.SetTextureScale(texName, input.GetTextureScale(texName));
+                    mat.SetTexture(texName, mat.GetTexture(texName));
+                    mat.SetTextureOffset(texName, mat.GetTextureOffset(texName));
+                    mat.SetTextureScale(texName, mat.GetTextureScale(texName));
                 }
             }
-            foreach (string matrixName in input.GetPropertyNames(MaterialPropertyType.Matrix))
+            foreach (string matrixName in mat.GetPropertyNames(MaterialPropertyType.Matrix))
             {
                 if (matrixName != null)
-                    mat.SetMatrix(matrixName, input.GetMatrix(matrixName));
+                    mat.SetMatrix(matrixName, mat.GetMatrix(matrixName));
             }
-            foreach (string intName in input.GetPropertyNames(MaterialPropertyType.Int))
+            foreach (string intName in mat.GetPropertyNames(MaterialPropertyType.Int))
             {
                 if (intName != null)
-                    mat.SetInteger(intName, input.GetInteger(intName));
+                    mat.SetInteger(intName, mat.GetInteger(intName));
             }
 
-            foreach (string texName in input.GetTexturePropertyNames())
+            foreach (string texName in mat.GetTexturePropertyNames())
             {
                 if (texName != null)
-                    mat.SetTexture(texName, input.GetTexture(texName));
+                    mat.SetTexture(texName, mat.GetTexture(texName));
             }
 
-            // mat and input are the same material, so this copy runs against itself.
-            mat.CopyPropertiesFromMaterial(input);
+            // This copies the material onto itself.
+            mat.CopyPropertiesFromMaterial(mat);
 
-            SetFloatIfExists(mat, "_Surface", input.GetFloat("_Surface"));
-            SetFloatIfExists(mat, "_SurfaceType", input.GetFloat("_SurfaceType"));
-            SetFloatIfExists(mat, "_BlendMode", input.GetFloat("_BlendMode"));
-            SetFloatIfExists(mat, "_AlphaCutoffEnable", input.GetFloat("_AlphaCutoffEnable"));
-            SetFloatIfExists(mat, "_AlphaCutoff", input.GetFloat("_AlphaCutoff"));
-            SetFloatIfExists(mat, "_ZWrite", input.GetFloat("_ZWrite"));
-            SetFloatIfExists(mat, "_EnableFogOnTransparent", input.GetFloat("_EnableFogOnTransparent"));
+            SetFloatIfExists(mat, "_Surface", mat.GetFloat("_Surface"));
+            SetFloatIfExists(mat, "_SurfaceType", mat.GetFloat("_SurfaceType"));
+            SetFloatIfExists(mat, "_BlendMode", mat.GetFloat("_BlendMode"));
+            SetFloatIfExists(mat, "_AlphaCutoffEnable", mat.GetFloat("_AlphaCutoffEnable"));
+            SetFloatIfExists(mat, "_AlphaCutoff", mat.GetFloat("_AlphaCutoff"));
+            SetFloatIfExists(mat, "_ZWrite", mat.GetFloat("_ZWrite"));
+            SetFloatIfExists(mat, "_EnableFogOnTransparent", mat.GetFloat("_EnableFogOnTransparent"));
 
             // Manually restore render queue
             mat.renderQueue = originalQueue;
@@ -206,7 +202,6 @@ namespace VRShaderFix.utils
             if (mat.HasFloat(MarkerProp) && mat.GetFloat(MarkerProp) > 0.5f)
                 return; //only run once per mat
             int originalQueue = mat.renderQueue;
-            var input = mat;
             var cache = new CachedMaterialProps(mat);
 
             // 2. Swap shader
@@ -216,7 +211,7 @@ namespace VRShaderFix.utils
             cache.ApplyTo(mat);
 
             // 4. Let Unity copy keywords and render state
-            mat.CopyPropertiesFromMaterial(input);
+            mat.CopyPropertiesFromMaterial(mat);
 
             // 5. Restore value
             mat.renderQueue = originalQueue;
@@ -237,10 +232,6 @@ namespace VRShaderFix.utils
             int originalQueue = mat.renderQueue;
             string[] originalKeywords = mat.shaderKeywords;
 
-            var oldShader = mat.shader;
-            var input = mat;
-
-
             // These values are read before the swap, because the new shader may reset them.
             // Missing properties read as 0.
             float surf = GetFloatSafe(mat, "_Surface");
@@ -254,7 +245,7 @@ namespace VRShaderFix.utils
             float dst = GetFloatSafe(mat, "_DstBlend");
             float alphaSrc = GetFloatSafe(mat, "AlphaSrc");
             // GetVector is called without a HasProperty check. The value is only written back when
-            // input has the property.
+            // the new shader has the property.
             Vector4 uvMapping = mat.GetVector("_BaseColorMap_ST");
             Vector4 uvMappingMask = mat.GetVector("_UVMappingMask");
 
@@ -268,7 +259,7 @@ namespace VRShaderFix.utils
             cache.ApplyTo(mat);
 
             // 4. Let Unity copy any intrinsic stuff
-            mat.CopyPropertiesFromMaterial(input);
+            mat.CopyPropertiesFromMaterial(mat);
 
             // 5 Reapply honest properties set
             SetFloatIfExists(mat, "_Surface", surf);
@@ -282,7 +273,7 @@ namespace VRShaderFix.utils
             SetFloatIfExists(mat, "_DstBlend", dst);
             SetFloatIfExists(mat, "AlphaSrc", alphaSrc);
 
-            if (input.HasProperty("_BaseColorMap_ST"))
+            if (mat.HasProperty("_BaseColorMap_ST"))
             {
                 mat.SetVector("_BaseColorMap_ST", uvMapping);
             }
@@ -298,11 +289,11 @@ namespace VRShaderFix.utils
                 mat.SetVector("_UVMappingMask", uvMappingMask);
             }
 
-            if (input.HasProperty("_UVDetailsMappingMask")) if (input.GetVector("_UVDetailsMappingMask") == Vector4.zero)
+            if (mat.HasProperty("_UVDetailsMappingMask")) if (mat.GetVector("_UVDetailsMappingMask") == Vector4.zero)
                 {
                     mat.SetVector("_UVDetailsMappingMask", new Vector4(1, 0, 0, 0));
                 }
-            if (input.HasProperty("_UVMappingMaskEmissive")) if (input.GetVector("_UVMappingMaskEmissive") == Vector4.zero)
+            if (mat.HasProperty("_UVMappingMaskEmissive")) if (mat.GetVector("_UVMappingMaskEmissive") == Vector4.zero)
                 {
                     mat.SetVector("_UVMappingMaskEmissive", new Vector4(1, 0, 0, 0));
                 }
