@@ -55,13 +55,13 @@ public class ShaderFix : MonoBehaviour
         var duplicateKeys = CustomShaders.Keys.Intersect(AutoDetectedHDRPShaders.Keys, StringComparer.OrdinalIgnoreCase);
         foreach (var key in duplicateKeys)
         {
-            Shader Board = AutoDetectedHDRPShaders[key];
-            Shader Game = CustomShaders[key];
+            Shader baseGameShader = AutoDetectedHDRPShaders[key];
+            Shader customShader = CustomShaders[key];
             Plugin.Logger.LogWarning("--------------^^^^^^--------------");
             Plugin.Logger.LogError(
                 $"Duplicate Shader Key: {key}\n" +
-                $"  BaseGame InstanceID: {Board.GetInstanceID()}\n" +
-                $"  Custom InstanceID:   {Game.GetInstanceID()}\n"
+                $"  BaseGame InstanceID: {baseGameShader.GetInstanceID()}\n" +
+                $"  Custom InstanceID:   {customShader.GetInstanceID()}\n"
             );
         }
     }
@@ -167,7 +167,7 @@ public class ShaderFix : MonoBehaviour
     /// <summary>
     /// Same resolution as ReplaceTerrainShaders but edits the template in place, without cloning.
     /// </summary>
-    private void ReplaceTerrainShaders2(IEnumerable<Terrain> terrains)
+    private void ReplaceTerrainShadersInPlace(IEnumerable<Terrain> terrains)
     { 
         foreach (Terrain terrain in terrains)
         {
@@ -178,7 +178,6 @@ public class ShaderFix : MonoBehaviour
             }
             Material template = terrain.materialTemplate;
             if(template == null){continue;}
-            Terrain terr = terrain;
             Shader shader = template.shader;
             if (shader == null)
                 continue;
@@ -193,7 +192,7 @@ public class ShaderFix : MonoBehaviour
             Plugin.Logger.LogInfo(
                 $"REPLACE TERRAIN SHADER: {terrain.name} {shader.name} → {newShader.name}");
             VRShaderFix.utils.ShaderFixer.ReplaceShader(template, newShader);
-            terrain.terrainData = terr.terrainData;
+            terrain.terrainData = terrain.terrainData;
                 // Force terrain to update
             // refreshes view option
             terrain.terrainData.RefreshPrototypes();
@@ -280,11 +279,11 @@ public class ShaderFix : MonoBehaviour
         {
             // Each line must contain a colon. A line without one throws on Splitter[1], and a
             // repeated ID throws on Add. A non-numeric ID parses to 0.
-            string[] Shaders = File.ReadAllLines(ShaderPath);
+            string[] ShaderLines = File.ReadAllLines(ShaderPath);
 
-            foreach(string Shader in Shaders)
+            foreach(string ShaderLine in ShaderLines)
             {
-                string[] Splitter = Shader.Split(':');
+                string[] Splitter = ShaderLine.Split(':');
                 int.TryParse(Splitter[1], out int result);
                 BaseGameShaders.Add(result, Splitter[0]);
             }
