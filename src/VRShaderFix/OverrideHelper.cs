@@ -28,7 +28,7 @@ class Patches
     }
     [HarmonyPostfix]
     [HarmonyPatch(typeof(StartOfRound), "OnShipLandedMiscEvents")]
-    public static void StartVRShaderFixViaPatchBackup2()
+    public static void StartVRShaderFixViaPatchBackup()
     {
         
         Plugin.Logger.LogDebug("VR Shader Fix Backup Call");
@@ -206,9 +206,9 @@ public class Plugin : BaseUnityPlugin
         int padRight = padding - padLeft;
         return new string(' ', padLeft) + text + new string(' ', padRight);
     }
-    private UnityEngine.AssetBundle? LoadAssetBundle(string AssetBundle)
+    private AssetBundle? LoadAssetBundle(string bundleName)
     {
-        return UnityEngine.AssetBundle.LoadFromFile(Path.Combine(Path.GetDirectoryName(Info.Location),AssetBundle));
+        return AssetBundle.LoadFromFile(Path.Combine(Path.GetDirectoryName(Info.Location),bundleName));
     }
     private static void DisableHotkeys()
     {
@@ -230,12 +230,12 @@ public class Plugin : BaseUnityPlugin
 
         // Branches are tried in order and the first match returns. So an open pause menu is closed
         // before any scene actions run.
-        QuickMenuManager command = FindObjectOfType<QuickMenuManager>();
+        QuickMenuManager quickMenu = FindObjectOfType<QuickMenuManager>();
 
-        if (command && command.isMenuOpen)
+        if (quickMenu && quickMenu.isMenuOpen)
         {
             Logger.LogInfo("Pause Menu Closing");
-            command.CloseQuickMenu();
+            quickMenu.CloseQuickMenu();
             Logger.LogInfo("Pause Menu Closed");
             FlipOcclusionCulling();
             return;
@@ -293,11 +293,11 @@ public class Plugin : BaseUnityPlugin
     }
     private static void Hotkey3()
     {
-        QuickMenuManager command = FindObjectOfType<QuickMenuManager>();
-        if (command && command.isMenuOpen)
+        QuickMenuManager quickMenu = FindObjectOfType<QuickMenuManager>();
+        if (quickMenu && quickMenu.isMenuOpen)
         {
             Logger.LogInfo("Pause Menu Closing");
-            command.CloseQuickMenu();
+            quickMenu.CloseQuickMenu();
             Logger.LogInfo("Pause Menu Closed");
             return;
         }
