@@ -27,8 +27,8 @@ namespace System.Runtime.CompilerServices
     {
         public readonly int Version;
 
-        public RefSafetyRulesAttribute(int a) {
-            this.Version = a;
+        public RefSafetyRulesAttribute(int version) {
+            this.Version = version;
         }
     }
 }
